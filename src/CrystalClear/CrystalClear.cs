@@ -271,7 +271,7 @@ namespace CrystalClear
                 // FULL appears only when buying reaches 100 from below it.
                 label.text = now + "%  →  <color=#7CFF8A>" + after + "%</color>   "
                     + Plugin.T("(+" + crystals + " crystal" + (crystals > 1 ? "s" : "") + ")",
-                               "(+" + crystals + " cristal" + (crystals > 1 ? "aux" : "") + ")")
+                               "(+" + crystals + " crist" + (crystals > 1 ? "aux" : "al") + ")")
                     + (after >= MaxCharge && now < MaxCharge ? Plugin.T("  FULL", "  PLEIN") : "");
             }
             else
