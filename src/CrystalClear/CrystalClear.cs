@@ -157,7 +157,7 @@ namespace CrystalClear
             bool here = SemiFunc.RunIsShop() && level && level.Generated && PlayerAvatar.instance;
 
             // the host computes the amounts and sends them to every other client
-            if (here && (SemiFunc.IsMasterClientOrSingleplayer()))
+            if (here && SemiFunc.IsMasterClientOrSingleplayer())
             {
                 // computeTimer starts at zero, so the first shop frame computes at once.
                 if ((computeTimer -= Time.deltaTime) <= 0f)
@@ -191,13 +191,12 @@ namespace CrystalClear
         }
 
         /// <summary>
-        /// The integer steps run first: own * 10 / 10 gives own back, and that is then multiplied
-        /// by 10 as a float. Example: 3 crystals owned give a cap of 30. Values past 100 are
-        /// clamped by the caller.
+        /// own * 10 / 10 gives own back, and that is then multiplied by 10. Example: 3 crystals
+        /// owned give a cap of 30. Values past 100 are clamped by the caller.
         /// </summary>
         static int Cap(int ownedCrystals)
         {
-            return Mathf.RoundToInt(ownedCrystals * EnergyPerCrystal / MaxCrystals * (float)MaxCrystals);
+            return Mathf.RoundToInt(ownedCrystals * EnergyPerCrystal / MaxCrystals * MaxCrystals);
         }
 
         /// <summary>
