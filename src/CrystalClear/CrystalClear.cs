@@ -163,11 +163,9 @@ namespace CrystalClear
                 if ((computeTimer -= Time.deltaTime) <= 0f)
                 {
                     computeTimer = 0.4f;   // a few times a second is plenty, the list barely moves
-                    int n, a, k;
-                    bool ok = Compute(out n, out a, out k);
                     // The host sends only when Compute succeeded and a number changed. Set also
                     // stamps lastData, which restarts the three-second resend wait.
-                    if (ok && (n != now || a != after || k != crystals))
+                    if (Compute(out int n, out int a, out int k) && (n != now || a != after || k != crystals))
                     {
                         Set(n, a, k);
                         if (SemiFunc.IsMultiplayer() && PhotonNetwork.InRoom)
@@ -209,8 +207,8 @@ namespace CrystalClear
             var stats = StatsManager.instance;
             if (!stats || stats.runStats == null) return false;
 
-            int charged;  // "chargingStationChargeTotal", full when the stat is missing
-            charged = stats.runStats.TryGetValue("chargingStationChargeTotal", out var ch) ? ch : MaxCharge;
+            // the stored charge, full when the stat is missing
+            int charged = stats.runStats.TryGetValue("chargingStationChargeTotal", out var ch) ? ch : MaxCharge;
 
             int own = SemiFunc.StatGetItemsPurchased("Item Power Crystal");
 
