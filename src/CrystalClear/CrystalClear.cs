@@ -255,12 +255,12 @@ namespace CrystalClear
             panel.anchoredPosition = new Vector2(0f, -70f - Plugin.CfgOffsetY.Value);
 
             // widths are a percentage of barWidth, in the panel's local units
-            fillNow.sizeDelta     = new Vector2(barWidth * now / 100f, fillNow.sizeDelta.y);
+            fillNow.sizeDelta     = new Vector2(barWidth * now / MaxCharge, fillNow.sizeDelta.y);
             // The after segment starts where the now fill ends. Example on the 300-wide bar with
             // now 30 and after 50: the fill is 90 wide, and the after segment sits at x 90 and is
             // 60 wide. Max keeps the segment at zero width if after is below now.
-            fillAfter.anchoredPosition = new Vector2(barWidth * now / 100f, 0f);
-            fillAfter.sizeDelta   = new Vector2(barWidth * Mathf.Max(0, after - now) / 100f, fillAfter.sizeDelta.y);
+            fillAfter.anchoredPosition = new Vector2(barWidth * now / MaxCharge, 0f);
+            fillAfter.sizeDelta   = new Vector2(barWidth * Mathf.Max(0, after - now) / MaxCharge, fillAfter.sizeDelta.y);
 
             title.text = Plugin.T("TRUCK ENERGY", "ÉNERGIE DU CAMION");
             if (crystals > 0)
