@@ -318,16 +318,16 @@ namespace CrystalClear
             // bar's left edge as Draw widens them.
             fillNow.anchorMin = fillNow.anchorMax = fillNow.pivot = new Vector2(0f, 0.5f);
             fillNow.sizeDelta = new Vector2(0f, 12f);
-            var f1 = fillNow.gameObject.AddComponent<Image>();
-            f1.color = new Color(1f, 0.82f, 0.15f);
-            f1.raycastTarget = false;
+            var nowImage = fillNow.gameObject.AddComponent<Image>();
+            nowImage.color = new Color(1f, 0.82f, 0.15f);
+            nowImage.raycastTarget = false;
 
             fillAfter = NewRect("After", bar);
             fillAfter.anchorMin = fillAfter.anchorMax = fillAfter.pivot = new Vector2(0f, 0.5f);
             fillAfter.sizeDelta = new Vector2(0f, 12f);
-            var f2 = fillAfter.gameObject.AddComponent<Image>();
-            f2.color = new Color(0.45f, 1f, 0.55f, 0.85f);
-            f2.raycastTarget = false;
+            var afterImage = fillAfter.gameObject.AddComponent<Image>();
+            afterImage.color = new Color(0.45f, 1f, 0.55f, 0.85f);
+            afterImage.raycastTarget = false;
 
             label = NewText("Label", panel, src, 14f, new Vector2(0f, -40f));
             label.color = Color.white;
